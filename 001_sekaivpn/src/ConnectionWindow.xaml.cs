@@ -1341,7 +1341,7 @@ namespace sekaivpn
             App.Current.MainWindow.Close();
             if (null == App.Current.MainWindow)
             {
-                NCMgr.StopConnection();
+                StopConnection();
                 if (_timer != null)
                 {
                     _timer.Change(Timeout.Infinite, Timeout.Infinite);

@@ -122,10 +122,8 @@ namespace sekaivpn
         {
             try
             {
-                // Here SELECTION is passed straight to GetRegionName. changeicon passes it through
-                // GetRegionNoByIndex first, so the two labels can differ if index and region
-                // number differ.
-                string regionName = Regions.GetRegionName(UserDataHolder.Data.SELECTION);
+                // SELECTION is a list index: converted to the region number first, as changeicon does.
+                string regionName = Regions.GetRegionName(Regions.GetRegionNoByIndex(UserDataHolder.Data.SELECTION));
                 toolStripMenuItem_CurrentConnection.Text = "ステータス：接続中(" + regionName + ")";
                 // While connected, the server list and settings are disabled, so the region and
                 // settings cannot change under a live connection. UnCheckItem enables them again.

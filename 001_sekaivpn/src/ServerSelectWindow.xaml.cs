@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Xml;
+using SBCommon;
 
 namespace sekaivpn
 {
@@ -62,11 +63,6 @@ namespace sekaivpn
             //生成したデータ格納用リストの宣言
             List<ServerItemData> Items = new List<ServerItemData>();
 
-            // This variable is declared outside the loop, so it keeps its value from one region to
-            // the next. A region name that matches no case gets whatever image the previous region
-            // set, or null for the first region.
-            BitmapImage bitmapimgdata = null;
-
             // The list is built in the order that Regions.RegionsNode returns its nodes.
             // close_Click stores the selected list index as SELECTION, so that order must match
             // the index order used when SELECTION is read back.
@@ -76,6 +72,9 @@ namespace sekaivpn
                 // .Value then throws. The throw happens inside the constructor, so the window
                 // never opens.
                 string region_name = reg.Attributes.GetNamedItem("Region").Value;
+
+                // Each row starts with no image: a region name that matches no case shows none.
+                BitmapImage? bitmapimgdata = null;
 
                 // The names are matched exactly, in Japanese, as they appear in the region data. A
                 // name spelled differently, or with extra whitespace, matches no case.
@@ -258,9 +257,8 @@ namespace sekaivpn
             if (ListView1.SelectedIndex < 0)
                 UserDataHolder.Data.SELECTION = 0; //	サーバーが選択せず閉じた時
 
-            // This call expects a ConnectionWindow to exist. If App.ConnectionWindow() returns
-            // null, it throws before Close runs, and the dialog stays open.
-            App.ConnectionWindow().UpdateRegion();
+            // Before login (from the tray) there is no ConnectionWindow to update.
+            App.ConnectionWindow()?.UpdateRegion();
             Close();
         }
     }

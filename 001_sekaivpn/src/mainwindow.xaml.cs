@@ -69,6 +69,13 @@ namespace sekaivpn
 
             // Removes any "SekaiVPN" entry from the default phonebook at startup.
             Rasapi32Utils.RasDeleteEntry(null, "SekaiVPN");
+
+            if (UpdateUri.IsNeedUpdate)
+            {
+                updatepane.Visibility = Visibility.Visible;
+                updateLinkText.Text = "v" + UpdateUri.version.ToString(3) + "にアップデートしてください";
+                this.Height += 30;
+            }
         }
 
         private void Window_Initialized(object sender, EventArgs e)
