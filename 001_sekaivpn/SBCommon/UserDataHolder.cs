@@ -42,20 +42,17 @@ namespace SBCommon
         /// </summary>
         public static void Load()
         {
+            if (!File.Exists(FilePath))
+            {
+                Data = new UserData();
+                return;
+            }
             try
             {
                 using (FileStream fs = File.OpenRead(FilePath))
                 {
                     Data = (UserData)new XmlSerializer(typeof(UserData)).Deserialize(fs);
                 }
-            }
-            catch (FileNotFoundException)
-            {
-                Data = new UserData();
-            }
-            catch (DirectoryNotFoundException)
-            {
-                Data = new UserData();
             }
             catch (Exception ex)
             {
