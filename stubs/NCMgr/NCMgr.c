@@ -89,7 +89,7 @@ static DWORD WINAPI WatchOVPNService(LPVOID param)
     OVPN_WATCH *watch = param;
     SC_HANDLE scm = OpenSCManagerW(NULL, NULL, SC_MANAGER_CONNECT);
     SC_HANDLE svc = scm ? OpenServiceW(scm, SERVICE_NAME, SERVICE_START | SERVICE_QUERY_STATUS) : NULL;
-    SERVICE_STATUS status;
+    SERVICE_STATUS status = {0};
     BOOL running = FALSE;
 
     if (!svc)
