@@ -29,6 +29,8 @@ namespace SekaiVPNService
                 ServiceBase.Run(ServicesToRun);
             }
             catch (Exception e) {
+                Console.Error.WriteLine(e);
+                Environment.ExitCode = 1;
             }
         }
 
@@ -65,8 +67,11 @@ namespace SekaiVPNService
 
             }
             catch (Exception e) {
+                // 登録・削除の失敗を知らせ、サービスとしては起動しない
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
+                return true;
             }
-            return false;
         }
 
         public static bool IsServiceExists(String name) {

@@ -57,8 +57,9 @@ namespace SekaiVPNService
                     }
                     catch (Exception ex)
                     {
+                        StartFailed(ex);
                     }
-                });
+                }).ContinueWith(t => StartFailed(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -89,18 +90,25 @@ namespace SekaiVPNService
                     p.Arguments = PARAM;
                     _ovpnProcess = Process.Start(p);
 
-                    // 標準出力をログファイルへ書き出す
-                    Task.Factory.StartNew(() => {
+                    // 標準出力と標準エラー出力をログファイルへ書き出す（読まないとパイプが詰まり子プロセスが止まる）
+                    object logLock = new object();
+                    Action<StreamReader> writeLog = (reader) => {
                         string line = null;
-                        while ((line = _ovpnProcess.StandardOutput.ReadLine()) != null)
+                        while ((line = reader.ReadLine()) != null)
                         {
                             Trace.WriteLine(line);
-                            StreamWriter w = File.AppendText(LOG_FILE);
-                            w.WriteLine(line);
-                            w.Close();
+                            lock (logLock)
+                            {
+                                StreamWriter w = File.AppendText(LOG_FILE);
+                                w.WriteLine(line);
+                                w.Close();
+                            }
                         }
-                    });
-                });
+                    };
+                    StreamReader stdout = _ovpnProcess.StandardOutput, stderr = _ovpnProcess.StandardError;
+                    Task.Factory.StartNew(() => writeLog(stdout));
+                    Task.Factory.StartNew(() => writeLog(stderr));
+                }).ContinueWith(t => StartFailed(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -125,6 +133,13 @@ namespace SekaiVPNService
                     StartOpenConnect(args);
                     break;
             }
+        }
+
+        // 起動に失敗したときはイベントログへ書き、サービスを止める
+        private void StartFailed(Exception ex)
+        {
+            EventLog.WriteEntry(ex.ToString(), EventLogEntryType.Error);
+            Stop();
         }
 
         protected override void OnStop()

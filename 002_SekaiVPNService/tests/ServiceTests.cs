@@ -72,6 +72,28 @@ namespace SekaiVPNService.Tests
         }
 
         [Fact]
+        public void OpenConnectEngineLogsStandardErrorSoALongOneDoesNotStopTheEngine()
+        {
+            // More status output on standard error than a pipe holds, then a line on standard output.
+            string dir = TempDir();
+            string log = Path.Combine(dir, "openconnect.log");
+            string script = Path.Combine(dir, "engine.sh");
+            File.WriteAllText(script, "i=0; while [ $i -lt 2000 ]; do echo \"status $i ..............................\" >&2; i=$((i+1)); done\necho connected\nsleep 30\n");
+            var host = new Host();
+            try
+            {
+                host.StartService("OpenConnect", "/bin/sh", dir, script, log);
+                string text = WaitForLog(log, "connected");
+                Assert.Contains("connected", text);
+                Assert.Contains("status 1999 ", text);
+            }
+            finally
+            {
+                host.StopService();
+            }
+        }
+
+        [Fact]
         public void OpenVPNEngineRunsTheConfigFromTheRegistrySettings()
         {
             string dir = TempDir();
