@@ -269,7 +269,7 @@ namespace sekaivpn
                         flagSource = new BitmapImage(new Uri("pack://application:,,,/ico/connect/flag/flg_isl.png"));
                         break;
                     case "クロアチア":
-                        flagSource = new BitmapImage(new Uri("pack://application:,,,/ico/connect/flag/flg_kr.png"));
+                        flagSource = new BitmapImage(new Uri("pack://application:,,,/ico/connect/flag/flg_hrv.png"));
                         break;
                     case "オーストラリア":
                         flagSource = new BitmapImage(new Uri("pack://application:,,,/ico/connect/flag/flg_aus.png"));
@@ -696,6 +696,7 @@ namespace sekaivpn
                         File.Delete(LOG_FILE);
 
                         _ovpnProcess = Process.Start(processInfo);
+                        StreamReader probeOutput = _ovpnProcess.StandardOutput;
                         Func<StreamReader, Task<bool>> EndOfStreamAsync = async (sr) =>
                         {
                             bool sts = false;
@@ -708,11 +709,11 @@ namespace sekaivpn
 
                         Func<Task> act = async () =>
                         {
-                            while (!await EndOfStreamAsync.Invoke(_ovpnProcess.StandardOutput))
+                            while (!await EndOfStreamAsync.Invoke(probeOutput))
                             {
 
 
-                                string line = await _ovpnProcess.StandardOutput.ReadLineAsync();
+                                string line = await probeOutput.ReadLineAsync();
                                 Trace.WriteLine(line);
                                 StreamWriter file = File.AppendText(LOG_FILE);
                                 file.WriteLine(line);
@@ -738,6 +739,7 @@ namespace sekaivpn
                         };
                         act().Wait(20000);
 
+                        _ovpnProcess.Kill();
                         _ovpnProcess.Close();
                         _ovpnProcess = null;
 
@@ -753,6 +755,7 @@ namespace sekaivpn
                         if (sc.Status != ServiceControllerStatus.Stopped)
                         {
                             sc.Stop();
+                            sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
                         }
 
                         sc.Start(new String[] { "OpenConnect", OVPNPath, NPMPath, workdir, LOG_FILE });
@@ -773,8 +776,8 @@ namespace sekaivpn
                                     Win32API.SetEvent(_hRASCloseEvent);
                                     return;
                                 }
-                                FileStream logFs = File.Open(LOG_FILE, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite);
-                                StreamReader logsr = new StreamReader(logFs);
+                                using FileStream logFs = File.Open(LOG_FILE, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite);
+                                using StreamReader logsr = new StreamReader(logFs);
 
                                 if (logsr.Peek() > 0)
                                 {
@@ -1176,7 +1179,7 @@ namespace sekaivpn
                     {
                         Console.WriteLine("retry timer Callback start");
 
-                        _AutoConnectionTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                        _AutoConnectionTimer?.Change(Timeout.Infinite, Timeout.Infinite);
                         if (_statConnect != 2)
                         {
                             Console.WriteLine("do retry");

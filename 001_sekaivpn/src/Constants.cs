@@ -14,7 +14,7 @@ namespace sekaivpn
                 {
                     // A TESTSERVERLIST value under the settings key swaps the server list for a
                     // local file.
-                    RegistryKey rk = Registry.CurrentUser.OpenSubKey(SETTINGS_REGKEY);
+                    using RegistryKey rk = Registry.CurrentUser.OpenSubKey(SETTINGS_REGKEY);
                     Object tsu = rk.GetValue("TESTSERVERLIST");
                     if (tsu != null)
                     {

@@ -195,7 +195,7 @@ namespace sekaivpn
                         bitmapimgdata = new BitmapImage(new Uri("pack://application:,,,/ico/connect/flag/flg_isl.png"));
                         break;
                     case "クロアチア":
-                        bitmapimgdata = new BitmapImage(new Uri("pack://application:,,,/ico/connect/flag/flg_kr.png"));
+                        bitmapimgdata = new BitmapImage(new Uri("pack://application:,,,/ico/connect/flag/flg_hrv.png"));
                         break;
                     case "オーストラリア":
                         bitmapimgdata = new BitmapImage(new Uri("pack://application:,,,/ico/connect/flag/flg_aus.png"));

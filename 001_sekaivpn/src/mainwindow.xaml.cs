@@ -197,6 +197,7 @@ namespace sekaivpn
                     }
                     finally
                     {
+                        client.Dispose();
                         // Runs on every path, including success, so the inputs are re-enabled even
                         // after the window has been hidden.
                         this.Dispatcher.BeginInvoke(new Action(() =>
