@@ -150,8 +150,7 @@ namespace sekaivpn
         {
             try
             {
-                String Region = "";
-                Region = Regions.GetRegionByIndex(UserDataHolder.Data.SELECTION);
+                String Region = Regions.GetRegionByIndex(UserDataHolder.Data.SELECTION);
                 ImageSource? flagSource = null;
                 switch (Region)
                 {
@@ -391,7 +390,6 @@ namespace sekaivpn
                 }
 
                 int count = targetlist.Count;
-                long tick = DateTime.Now.GetHashCode();
                 Random random = new Random(DateTime.Now.GetHashCode());
                 int value = random.Next(0, count);
                 try
@@ -436,7 +434,6 @@ namespace sekaivpn
 
             MainGrid.RowDefinitions[2].Height = new GridLength(0);
 
-            this.Height += 0;
             Task task = Task.Factory.StartNew(() =>
             {
 
@@ -952,7 +949,6 @@ namespace sekaivpn
                     Console.WriteLine("5");
                     StopConnection();
                     Console.WriteLine("6");
-                    IntPtr hevent = _hRASCloseEvent;
                     Console.WriteLine("7");
 
                     Win32API.SetEvent(_hRASCloseEvent);

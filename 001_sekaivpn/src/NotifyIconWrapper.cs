@@ -38,8 +38,6 @@ namespace sekaivpn
                 Text = item.Attributes.GetNamedItem("name").Value;
                 _host = item.Attributes.GetNamedItem("host").Value;
                 string text = item.Attributes.GetNamedItem("status").Value;
-                ComponentResourceManager componentResourceManager =
-                    new ComponentResourceManager(typeof(NotifyIconWrapper));
                 // Status "0" shows a gray light and disables the item so it cannot be chosen.
                 // Values 1 to 3 only change the light colour. Any other value leaves the item
                 // enabled with no image.
@@ -113,7 +111,7 @@ namespace sekaivpn
         /// サーバーリストメニューアイテムをクリア
         /// </summary>
         public void ClearServerListItem() =>
-            ((ToolStripDropDownItem)toolStripMenuItem_RegionList).DropDownItems.Clear();
+            toolStripMenuItem_RegionList.DropDownItems.Clear();
 
         /// <summary>
         /// チェック時の表示
@@ -282,7 +280,6 @@ namespace sekaivpn
         /// </summary>
         private void SBcontextMenuStrip_MouseDoubleClick(object sender, MouseEventArgs e)
         {
-            _ = e.Button;
         }
 
 

@@ -65,8 +65,6 @@ namespace sekaivpn
             _placeHolderTextPasswd = "\u3000パスワード";
             setPlaceholderPasswd(RADPASSBOX);
 
-            string? temp = Config.BrowserPath;
-
             // Removes any "SekaiVPN" entry from the default phonebook at startup.
             Rasapi32Utils.RasDeleteEntry(null, "SekaiVPN");
 
