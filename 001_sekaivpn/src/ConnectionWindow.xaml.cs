@@ -523,7 +523,7 @@ namespace sekaivpn
                         SettingsPanel.IsEnabled = true;
                         connectionText.Text = "未接続";
                         connectionBar.Background = new SolidColorBrush(Color.FromArgb(255, 187, 187, 187));
-                        App.NotifyIcon.changeicon(0);
+                        App.NotifyIcon.changeicon((int)RescueStatusCode.None);
 
                         UserDataHolder.IsConnection = false;
                         if (UserDataHolder.Data.VPNAUTOSET == 1)
@@ -1011,12 +1011,12 @@ namespace sekaivpn
                         {
                         }
                     }
-                    uint bError = Win32API.WaitForSingleObject(_hRASConnectEvent, dwtimeout);
+                    uint waitResult = Win32API.WaitForSingleObject(_hRASConnectEvent, dwtimeout);
                     Win32API.CloseHandle(_hRASConnectEvent);
                     _hRASConnectEvent = IntPtr.Zero;
 
                     Console.WriteLine("RASConnectEvent recv");
-                    if (bError == 258)
+                    if (waitResult == Constants.WAIT_TIMEOUT)
                     {
                         Console.WriteLine("RASConnectEvent WAIT TIMEOUT");
                         SystemLog.WriteLine("Connect Event WAIT TIMEOUT");

@@ -43,7 +43,7 @@ namespace sekaivpn
         {
 
             InitializeComponent();
-            App.NotifyIcon.changeicon(0);
+            App.NotifyIcon.changeicon((int)RescueStatusCode.None);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
