@@ -1375,7 +1375,7 @@ namespace sekaivpn
             _connectionButtonImg = (Image)sender;
         }
 
-        private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
+        private void UpdateLink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
 
             if (MessageBox.Show("セカイVPNのアップデートがあります。\r\nダウンロードURLを表示しますか？", "セカイVPN", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
@@ -1396,7 +1396,7 @@ namespace sekaivpn
             }
         }
 
-        private void Hyperlink_RequestNavigate_1(object sender, RequestNavigateEventArgs e)
+        private void MessageLink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             var url = new System.Diagnostics.ProcessStartInfo(UpdateUri.messageurl)
             {

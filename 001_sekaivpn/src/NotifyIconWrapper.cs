@@ -62,14 +62,14 @@ namespace sekaivpn
 
         private IContainer components;
         private NotifyIcon SBnotifyIcon;
-        private ToolStripMenuItem toolStripMenuItem1;
-        private ToolStripMenuItem toolStripMenuItem2;
+        private ToolStripMenuItem toolStripMenuItem_Settings;
+        private ToolStripMenuItem toolStripMenuItem_TroubleShooting;
         private ToolStripMenuItem toolStripMenuItem_RegionList;
         private ToolStripSeparator toolStripSeparator1;
         private ToolStripMenuItem toolStripMenuItem_CurrentConnection;
         private ContextMenuStrip SBcontextMenuStrip;
         private ToolStripSeparator toolStripSeparator2;
-        private ToolStripMenuItem toolStripMenuItem4;
+        private ToolStripMenuItem toolStripMenuItem_Exit;
         private ToolStripSeparator toolStripSeparator4;
 
         /// <summary>
@@ -82,9 +82,9 @@ namespace sekaivpn
             {
                 InitializeComponent();
                 toolStripMenuItem_RegionList.Click += ToolStripMenuItem_RegionList_Click;
-                toolStripMenuItem1.Click += ToolStripMenuItem1_Click;
-                toolStripMenuItem2.Click += ToolStripMenuItem2_Click;
-                toolStripMenuItem4.Click += ToolStripMenuItem4_Click;
+                toolStripMenuItem_Settings.Click += ToolStripMenuItem_Settings_Click;
+                toolStripMenuItem_TroubleShooting.Click += ToolStripMenuItem_TroubleShooting_Click;
+                toolStripMenuItem_Exit.Click += ToolStripMenuItem_Exit_Click;
             }
             catch (Exception ex)
             {
@@ -126,7 +126,7 @@ namespace sekaivpn
                 // While connected, the server list and settings are disabled, so the region and
                 // settings cannot change under a live connection. UnCheckItem enables them again.
                 toolStripMenuItem_RegionList.Enabled = false;
-                toolStripMenuItem1.Enabled = false;
+                toolStripMenuItem_Settings.Enabled = false;
             }
             catch (Exception ex)
             {
@@ -143,7 +143,7 @@ namespace sekaivpn
             {
                 toolStripMenuItem_CurrentConnection.Text = "ステータス：未接続";
                 toolStripMenuItem_RegionList.Enabled = true;
-                toolStripMenuItem1.Enabled = true;
+                toolStripMenuItem_Settings.Enabled = true;
             }
             catch (Exception ex)
             {
@@ -155,7 +155,7 @@ namespace sekaivpn
         /// <summary>
         /// 設定押下
         /// </summary>
-        private void ToolStripMenuItem1_Click(object sender, EventArgs e)
+        private void ToolStripMenuItem_Settings_Click(object sender, EventArgs e)
         {
             new SettingsWindow
             {
@@ -166,7 +166,7 @@ namespace sekaivpn
         /// <summary>
         /// トラブルシューティング（FAQ）押下
         /// </summary>
-        private void ToolStripMenuItem2_Click(object sender, EventArgs e)
+        private void ToolStripMenuItem_TroubleShooting_Click(object sender, EventArgs e)
         {
             try
             {
@@ -182,7 +182,7 @@ namespace sekaivpn
         /// <summary>
         /// 終了
         /// </summary>
-        private void ToolStripMenuItem4_Click(object sender, EventArgs e)
+        private void ToolStripMenuItem_Exit_Click(object sender, EventArgs e)
         {
             // When no ConnectionWindow exists, closing MainWindow is the way to quit. Otherwise
             // TerminateWindow handles shutdown. If Application.Current.MainWindow is null, this
@@ -343,10 +343,10 @@ namespace sekaivpn
             toolStripSeparator2 = new System.Windows.Forms.ToolStripSeparator();
             toolStripMenuItem_RegionList = new System.Windows.Forms.ToolStripMenuItem();
             toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
-            toolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
-            toolStripMenuItem2 = new System.Windows.Forms.ToolStripMenuItem();
+            toolStripMenuItem_Settings = new System.Windows.Forms.ToolStripMenuItem();
+            toolStripMenuItem_TroubleShooting = new System.Windows.Forms.ToolStripMenuItem();
             toolStripSeparator4 = new System.Windows.Forms.ToolStripSeparator();
-            toolStripMenuItem4 = new System.Windows.Forms.ToolStripMenuItem();
+            toolStripMenuItem_Exit = new System.Windows.Forms.ToolStripMenuItem();
             SBcontextMenuStrip.SuspendLayout();
             // 
             // SBnotifyIcon
@@ -363,7 +363,7 @@ namespace sekaivpn
             SBcontextMenuStrip.Items.AddRange(new ToolStripItem[]
             {
                 toolStripMenuItem_CurrentConnection, toolStripSeparator2, toolStripMenuItem_RegionList,
-                toolStripSeparator1, toolStripMenuItem1, toolStripMenuItem2, toolStripSeparator4, toolStripMenuItem4
+                toolStripSeparator1, toolStripMenuItem_Settings, toolStripMenuItem_TroubleShooting, toolStripSeparator4, toolStripMenuItem_Exit
             });
             SBcontextMenuStrip.Name = "SBcontextMenuStrip";
             SBcontextMenuStrip.Size = new System.Drawing.Size(248, 132);
@@ -395,31 +395,31 @@ namespace sekaivpn
             toolStripSeparator1.Name = "toolStripSeparator1";
             toolStripSeparator1.Size = new System.Drawing.Size(244, 6);
             // 
-            // toolStripMenuItem1
+            // toolStripMenuItem_Settings
             // 
-            toolStripMenuItem1.Font = new System.Drawing.Font("メイリオ", 9F);
-            toolStripMenuItem1.Name = "toolStripMenuItem1";
-            toolStripMenuItem1.Size = new System.Drawing.Size(247, 22);
-            toolStripMenuItem1.Text = "設定";
+            toolStripMenuItem_Settings.Font = new System.Drawing.Font("メイリオ", 9F);
+            toolStripMenuItem_Settings.Name = "toolStripMenuItem_Settings";
+            toolStripMenuItem_Settings.Size = new System.Drawing.Size(247, 22);
+            toolStripMenuItem_Settings.Text = "設定";
             // 
-            // toolStripMenuItem2
+            // toolStripMenuItem_TroubleShooting
             // 
-            toolStripMenuItem2.Font = new System.Drawing.Font("メイリオ", 9F);
-            toolStripMenuItem2.Name = "toolStripMenuItem2";
-            toolStripMenuItem2.Size = new System.Drawing.Size(247, 22);
-            toolStripMenuItem2.Text = "トラブルシューティング（FAQ)";
+            toolStripMenuItem_TroubleShooting.Font = new System.Drawing.Font("メイリオ", 9F);
+            toolStripMenuItem_TroubleShooting.Name = "toolStripMenuItem_TroubleShooting";
+            toolStripMenuItem_TroubleShooting.Size = new System.Drawing.Size(247, 22);
+            toolStripMenuItem_TroubleShooting.Text = "トラブルシューティング（FAQ)";
             // 
             // toolStripSeparator4
             // 
             toolStripSeparator4.Name = "toolStripSeparator4";
             toolStripSeparator4.Size = new System.Drawing.Size(244, 6);
             // 
-            // toolStripMenuItem4
+            // toolStripMenuItem_Exit
             // 
-            toolStripMenuItem4.Font = new System.Drawing.Font("メイリオ", 9F);
-            toolStripMenuItem4.Name = "toolStripMenuItem4";
-            toolStripMenuItem4.Size = new System.Drawing.Size(247, 22);
-            toolStripMenuItem4.Text = "セカイVPNを終了";
+            toolStripMenuItem_Exit.Font = new System.Drawing.Font("メイリオ", 9F);
+            toolStripMenuItem_Exit.Name = "toolStripMenuItem_Exit";
+            toolStripMenuItem_Exit.Size = new System.Drawing.Size(247, 22);
+            toolStripMenuItem_Exit.Text = "セカイVPNを終了";
             SBcontextMenuStrip.ResumeLayout(false);
         }
     }

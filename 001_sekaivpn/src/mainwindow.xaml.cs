@@ -270,7 +270,7 @@ namespace sekaivpn
 
         // menu items click
 
-        private void MenuItem_Click(object sender, RoutedEventArgs e)
+        private void MenuItem_Click_Settings(object sender, RoutedEventArgs e)
         {
             new SettingsWindow { Owner = this }.ShowDialog();
         }
@@ -373,7 +373,7 @@ namespace sekaivpn
             }
         }
 
-        private void MenuItem_Click_1(object sender, RoutedEventArgs e)
+        private void MenuItem_Click_Close(object sender, RoutedEventArgs e)
         {
             this.Close();
         }
@@ -468,12 +468,12 @@ namespace sekaivpn
             }
         }
 
-        private void MenuItem_Click_2(object sender, RoutedEventArgs e)
+        private void MenuItem_Click_Version(object sender, RoutedEventArgs e)
         {
             new VersionWindow { Owner = this }.ShowDialog();
         }
 
-        private void Hyperlink_RequestNavigate_1(object sender, RequestNavigateEventArgs e)
+        private void UpdateLink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             try
             {
