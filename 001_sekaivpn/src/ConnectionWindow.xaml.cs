@@ -42,7 +42,7 @@ namespace sekaivpn
         CancellationTokenSource? _textUpdateTokenSource;
         System.Threading.Timer? _timer;
         CancellationTokenSource? _tokenSource;
-        Process? _ovpnProcess;
+        Process? _openconnectProcess;
         string _openconnect_err_msg = "";
 
         bool _userCancel = false;
@@ -668,8 +668,8 @@ namespace sekaivpn
                     string LOG_FILE;
 
                     FileInfo selfinfo = new FileInfo(Process.GetCurrentProcess().MainModule.FileName);
-                    String OVPNPath = selfinfo.Directory + "\\Openconnect\\.libs\\openconnect.exe";
-                    String NPMPath = selfinfo.Directory + "\\Openconnect\\.libs";
+                    String OpenConnectPath = selfinfo.Directory + "\\Openconnect\\.libs\\openconnect.exe";
+                    String OpenConnectLibsPath = selfinfo.Directory + "\\Openconnect\\.libs";
                     LOG_FILE = Config.AppSettingsPath + "log\\openconnect.log";
 
                     ProcessStartInfo processInfo = new ProcessStartInfo();
@@ -677,7 +677,7 @@ namespace sekaivpn
                     processInfo.RedirectStandardOutput = true;
                     processInfo.RedirectStandardError = false;
                     processInfo.CreateNoWindow = true;
-                    processInfo.FileName = OVPNPath;
+                    processInfo.FileName = OpenConnectPath;
 
                     processInfo.ArgumentList.Add("-u");
                     processInfo.ArgumentList.Add(UserDataHolder.Data.RADUSER ?? "");
@@ -692,8 +692,8 @@ namespace sekaivpn
                     {
                         File.Delete(LOG_FILE);
 
-                        _ovpnProcess = Process.Start(processInfo);
-                        StreamReader probeOutput = _ovpnProcess.StandardOutput;
+                        _openconnectProcess = Process.Start(processInfo);
+                        StreamReader probeOutput = _openconnectProcess.StandardOutput;
                         Func<StreamReader, Task<bool>> EndOfStreamAsync = async (sr) =>
                         {
                             bool sts = false;
@@ -736,9 +736,9 @@ namespace sekaivpn
                         };
                         act().Wait(20000);
 
-                        _ovpnProcess.Kill();
-                        _ovpnProcess.Close();
-                        _ovpnProcess = null;
+                        _openconnectProcess.Kill();
+                        _openconnectProcess.Close();
+                        _openconnectProcess = null;
 
                         if (servercert.Length <= 0)
                         {
@@ -746,7 +746,7 @@ namespace sekaivpn
                             Win32API.SetEvent(_hRASCloseEvent);
                             return;
                         }
-                        String workdir = "-u " + QuoteArgument(UserDataHolder.Data.RADUSER) + " -a " + QuoteArgument(Util.pwddec(UserDataHolder.Data.RADPASS)) + " --dump-http-traffic --servercert " + QuoteArgument(servercert) + " -s \"" + NPMPath + "\\vpnc-script-win.js\" " + QuoteArgument("https://" + UserDataHolder.Data.SSHOST + ":443/");
+                        String openconnectArgs = "-u " + QuoteArgument(UserDataHolder.Data.RADUSER) + " -a " + QuoteArgument(Util.pwddec(UserDataHolder.Data.RADPASS)) + " --dump-http-traffic --servercert " + QuoteArgument(servercert) + " -s \"" + OpenConnectLibsPath + "\\vpnc-script-win.js\" " + QuoteArgument("https://" + UserDataHolder.Data.SSHOST + ":443/");
 
                         ServiceController sc = new ServiceController("SekaiVPNService");
                         if (sc.Status != ServiceControllerStatus.Stopped)
@@ -755,7 +755,7 @@ namespace sekaivpn
                             sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
                         }
 
-                        sc.Start(new String[] { "OpenConnect", OVPNPath, NPMPath, workdir, LOG_FILE });
+                        sc.Start(new String[] { "OpenConnect", OpenConnectPath, OpenConnectLibsPath, openconnectArgs, LOG_FILE });
                         sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
 
                         Task.Factory.StartNew(() =>
@@ -908,10 +908,10 @@ namespace sekaivpn
             {
 
                 _openconnect_err_msg = "";
-                if (_ovpnProcess != null)
+                if (_openconnectProcess != null)
                 {
-                    _ovpnProcess.Close();
-                    _ovpnProcess = null;
+                    _openconnectProcess.Close();
+                    _openconnectProcess = null;
                 }
                 ServiceController sc = new ServiceController("SekaiVPNService");
                 if (sc.CanStop)
@@ -1247,10 +1247,10 @@ namespace sekaivpn
                 {
                     try
                     {
-                        if (_ovpnProcess != null)
+                        if (_openconnectProcess != null)
                         {
-                            _ovpnProcess.Close();
-                            _ovpnProcess = null;
+                            _openconnectProcess.Close();
+                            _openconnectProcess = null;
                         }
                     }
                     catch (Exception ex)

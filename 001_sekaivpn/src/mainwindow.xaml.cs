@@ -35,9 +35,9 @@ namespace sekaivpn
             RADUSERBOX.Text = "";
             RADPASSBOX.Password = "";
         }
-        private Brush forcousbrs = new SolidColorBrush(Color.FromArgb(255, 16, 71, 133));
+        private Brush _focusBrush = new SolidColorBrush(Color.FromArgb(255, 16, 71, 133));
 
-        private Brush _defaultMb = new SolidColorBrush(Color.FromArgb(255, 19, 86, 163));
+        private Brush _defaultBrush = new SolidColorBrush(Color.FromArgb(255, 19, 86, 163));
 
         public MainWindow()
         {
@@ -341,12 +341,12 @@ namespace sekaivpn
 
         private void SettingsPanel_MouseEnter(object sender, MouseEventArgs e)
         {
-            this.SettingsPanel.Background = forcousbrs;
+            this.SettingsPanel.Background = _focusBrush;
         }
 
         private void SettingsPanel_MouseLeave(object sender, MouseEventArgs e)
         {
-            this.SettingsPanel.Background = _defaultMb;
+            this.SettingsPanel.Background = _defaultBrush;
         }
 
         private void hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

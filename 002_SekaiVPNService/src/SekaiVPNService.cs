@@ -12,7 +12,7 @@ namespace SekaiVPNService
 {
     public partial class SekaiVPNService : ServiceBase
     {
-        Process _ovpnProcess = null;
+        Process _engineProcess = null;
 
         public static string EXE_PATH;
 
@@ -53,7 +53,7 @@ namespace SekaiVPNService
                     try
                     {
                         Directory.SetCurrentDirectory(CONFIG_PATH);
-                        _ovpnProcess = Process.Start(p);
+                        _engineProcess = Process.Start(p);
                     }
                     catch (Exception ex)
                     {
@@ -88,7 +88,7 @@ namespace SekaiVPNService
                     p.FileName = EXE_PATH;
                     // openconnect が動作する引数を詰める
                     p.Arguments = PARAM;
-                    _ovpnProcess = Process.Start(p);
+                    _engineProcess = Process.Start(p);
 
                     // 標準出力と標準エラー出力をログファイルへ書き出す（読まないとパイプが詰まり子プロセスが止まる）
                     object logLock = new object();
@@ -105,7 +105,7 @@ namespace SekaiVPNService
                             }
                         }
                     };
-                    StreamReader stdout = _ovpnProcess.StandardOutput, stderr = _ovpnProcess.StandardError;
+                    StreamReader stdout = _engineProcess.StandardOutput, stderr = _engineProcess.StandardError;
                     Task.Factory.StartNew(() => writeLog(stdout));
                     Task.Factory.StartNew(() => writeLog(stderr));
                 }).ContinueWith(t => StartFailed(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
@@ -145,8 +145,8 @@ namespace SekaiVPNService
         protected override void OnStop()
         {
             try { 
-                _ovpnProcess.Kill();
-                _ovpnProcess = null;
+                _engineProcess.Kill();
+                _engineProcess = null;
             }
             catch (Exception ex)
             {
