@@ -55,7 +55,7 @@ namespace sekaivpn
 
         protected void doConnection()
         {
-            Task task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 while (true)
                 {
@@ -434,7 +434,7 @@ namespace sekaivpn
 
             MainGrid.RowDefinitions[2].Height = new GridLength(0);
 
-            Task task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
 
                 Thread.Sleep(1000);
@@ -843,14 +843,14 @@ namespace sekaivpn
                     catch (System.ServiceProcess.TimeoutException ex)
                     {
                         SystemLog.WriteLine("service process timed out.");
-                        _openconnect_err_msg = ("service process timed out.");
+                        _openconnect_err_msg = "service process timed out.";
                         Win32API.SetEvent(_hRASCloseEvent);
                     }
 
                     catch (Exception ex)
                     {
                         SystemLog.WriteLine("service error.");
-                        _openconnect_err_msg = ("service error.");
+                        _openconnect_err_msg = "service error.";
                         Win32API.SetEvent(_hRASCloseEvent);
                     }
 
@@ -983,7 +983,7 @@ namespace sekaivpn
                 _hRASCloseEvent = IntPtr.Zero;
             }
             _hRASCloseEvent = Win32API.CreateEvent(IntPtr.Zero, false, false, "_hRASCloseEvent");
-            Task task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -1127,7 +1127,7 @@ namespace sekaivpn
                     _tokenSource = null;
                 }
             });
-            Task task2 = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 Console.WriteLine("RASCloseEvent set");
 
