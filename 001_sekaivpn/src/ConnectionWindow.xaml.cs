@@ -824,8 +824,6 @@ namespace sekaivpn
 
 
                                     }
-                                    logsr.Close();
-                                    logFs.Close();
 
                                 }
                                 else
